@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Windows.Forms;
 using NWNServerConsole;
 
 internal class Module1
@@ -16,6 +17,15 @@ internal class Module1
 	[DllImport("KERNEL32.dll", EntryPoint = "Sleep", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint dwMilliseconds);
+
+	[STAThread]
+	internal static unsafe void Main(string[] Args)
+	{
+		WSAData data;
+		WSAStartup(0x202, &data);
+		Application.Run(new ServerConsoleForm(Args[0], int.Parse(Args[1])));
+		StopWinsock();
+	}
 
 	internal static void StopWinsock()
 	{
