@@ -49,7 +49,7 @@ namespace NWNServerConsole
 				}
 				catch (Exception)
 				{
-					// Ends the loop once the socket is closed.
+					// Errors are passed over; the loop ends once the socket is closed.
 				}
 			}
 		}
