@@ -55,8 +55,7 @@ internal class Module1
 	private static unsafe void FreeFormHandle(IntPtr* slot)
 	{
 		// Each block must be freed exactly once; the slot is zeroed afterwards.
-		GCHandle handle = GCHandle.FromIntPtr(*slot);
-		handle.Free();
+		GCHandle.FromIntPtr(*slot).Free();
 		*slot = IntPtr.Zero;
 	}
 
@@ -65,8 +64,7 @@ internal class Module1
 	{
 		// Context must be the block built by ConstructCallbacks and not yet passed to
 		// DestroyCallbacks, or the handle lookup fails.
-		GCHandle handle = GCHandle.FromIntPtr(*slot);
-		return (ServerConsoleForm)handle.Target;
+		return (ServerConsoleForm)GCHandle.FromIntPtr(*slot).Target;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
